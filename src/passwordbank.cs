@@ -98,6 +98,7 @@ namespace PasswordBankAsm
             this.CommandBindings.Add(new CommandBinding(ExportCmd, OnExport, CanExport));
             this.CommandBindings.Add(new CommandBinding(ExportAllCmd, OnExportAll, CanExportAll));
             this.CommandBindings.Add(new CommandBinding(ApplyCmd, OnApply, CanApply));
+            this.CommandBindings.Add(new CommandBinding(RevertCmd, OnRevert, CanRevert));
             this.CommandBindings.Add(new CommandBinding(RefreshCmd, OnRefresh));
             // F5 and Ctrl+R both refresh.
             this.InputBindings.Add(new InputBinding(RefreshCmd, new KeyGesture(Key.F5)));
