@@ -181,20 +181,15 @@ namespace ControlCenter
             { "PbVfBadChars", "It contains one of \\ / : * ? \" < > |." },
             { "PbVfAcceptProposed", "Use \"{0}\" instead?" },
         };
-        static readonly Dictionary<string, int> _policies = new Dictionary<string, int>();
 
         public static string GetString(string key)
         {
             return _strings[key];
         }
+        /* the stand-in host sets no user policies */
         public static int GetUserPolicy(string name)
         {
-            int value;
-            return _policies.TryGetValue(name, out value) ? value : 0;
-        }
-        public static void SetUserPolicy(string name, int value)
-        {
-            _policies[name] = value;
+            return 0;
         }
         /* there is no biometric device here, so no user can be verified */
         public static bool VerifyUser(string userId)
