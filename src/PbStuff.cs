@@ -40,7 +40,12 @@ namespace PasswordBankAsm
             Name = registration.mName;
         }
 
-        /* the image the tree shows beside the name; typed object, so that PbStuff loads without WPF */
+        /* the skin's registration images, loaded once for every tree built; typed object, so that
+         * PbStuff loads without WPF */
+        static object _webRegIcon;
+        static object _dlgRegIcon;
+
+        /* the image the tree shows beside the name */
         public object IconSource
         {
             get
@@ -49,7 +54,11 @@ namespace PasswordBankAsm
                 {
                     return VistaBridge.UI.StockIcons.Folder;
                 }
-                return new BitmapImage(new Uri(ControlCenter.Skin.GetSkinPath() + (_registration is WebRegistration ? "/Web.ico" : "/Dialog.ico")));
+                if (_registration is WebRegistration)
+                {
+                    return _webRegIcon ?? (_webRegIcon = new BitmapImage(new Uri(ControlCenter.Skin.GetSkinPath() + "/Web.ico")));
+                }
+                return _dlgRegIcon ?? (_dlgRegIcon = new BitmapImage(new Uri(ControlCenter.Skin.GetSkinPath() + "/Dialog.ico")));
             }
         }
 
