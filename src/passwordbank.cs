@@ -387,8 +387,9 @@ namespace PasswordBankAsm
         }
         private void CanExportAll(object sender, CanExecuteRoutedEventArgs e)
         {
-            // Export all needs at least one item under the root.
-            e.CanExecute = _root.MoreStuff.Count > 0;
+            // Export all needs at least one item under the root. The root is null until the
+            // page's first activation builds the tree; until then there is nothing to export.
+            e.CanExecute = _root != null && _root.MoreStuff.Count > 0;
         }
         private void OnExportAll(object sender, RoutedEventArgs e)
         {
