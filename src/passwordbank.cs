@@ -1613,11 +1613,11 @@ namespace PasswordBankAsm
                 target = (PbStuff) linStuffs[nextIndex];
             }
 
-            return MoveStuff2(stuff, target, up, simulation);
+            return MoveStuffToTarget(stuff, target, up, simulation);
         }
 
         /* move stuff next to or into the target; in a simulation only check whether the move may succeed */
-        private bool MoveStuff2(PbStuff stuff, PbStuff target, bool up, bool simulation)
+        private bool MoveStuffToTarget(PbStuff stuff, PbStuff target, bool up, bool simulation)
         {
             int targetIndex;
 
