@@ -156,10 +156,10 @@ namespace PasswordBankAsm
             ControlCenter.DataSource ds = (ControlCenter.DataSource) DataContext;
             // Passing this page makes IsChangePossible keep the user here when they answer No, so
             // unsaved changes must be saved before the editor opens.
-            object junk = this;
+            object thisPage = this;
 
             /* Page change test? */
-            if (IsChangePossible(ref junk) == false)
+            if (IsChangePossible(ref thisPage) == false)
                 return;
 
             // always verifify user if policy so states
@@ -631,11 +631,11 @@ namespace PasswordBankAsm
             // and a malformed number or enum name throws from Parse; OnImport turns either into
             // the failure message. Enum.Parse also accepts numeric strings, including values the
             // enum does not define.
-            string classs = node.Attributes["Class"].Value;
+            string className = node.Attributes["Class"].Value;
             Registration registration;
 
             // registration class representative
-            if (classs == "CID_PwdBank::WebRegistration")
+            if (className == "CID_PwdBank::WebRegistration")
             {
                 WebRegistration webRegistration = new WebRegistration();
                 System.Xml.XmlNode subnode = GetSubnode(node, "WebRegistrationData");
@@ -648,7 +648,7 @@ namespace PasswordBankAsm
                 registration = webRegistration;
                 registration.mType = RegType.WebRegistration;
             }
-            else if (classs == "CID_PwdBank::DlgRegistration")
+            else if (className == "CID_PwdBank::DlgRegistration")
             {
                 DlgRegistration dlgRegistration = new DlgRegistration();
                 System.Xml.XmlNode subnode = GetSubnode(node, "DialogRegistrationData");
@@ -669,7 +669,7 @@ namespace PasswordBankAsm
             /* common informative attributes */
             registration.mName = node.Attributes["Name"].Value;
             registration.mGuid = Guid.NewGuid().ToString();
-            registration.mClass = classs;
+            registration.mClass = className;
             registration.mAutoSubmit = (AutoSubmitType)Enum.Parse(typeof(AutoSubmitType), node.Attributes["AutoSubmit"].Value);
             registration.mIsLaunchable = bool.Parse(node.Attributes["IsLaunchable"].Value);
             registration.mIsVisible = bool.Parse(node.Attributes["IsInBiomenu"].Value);
