@@ -399,10 +399,8 @@ namespace PasswordBankAsm
         /* Limit the count of each registration type, removing any that are exceeded */
         private void LimitFolderRegistrations(RegistrationFolder folder, int maxWebRegistrations, int maxDlgRegistrations)
         {
-            ArrayList removals;
-
             /* at this level */
-            removals = new ArrayList();
+            ArrayList removals = new ArrayList();
             foreach (Registration r in folder.mRegistrations)
             {
                 // Registrations are kept in list order until the budget for their type runs out.
@@ -451,20 +449,18 @@ namespace PasswordBankAsm
         /* Recursively count the number of registrations of the selected types in the folder and its subfolders */
         private int CountRegistrations(RegistrationFolder folder, bool countWeb, bool countDlg)
         {
-            int count;
-
-            count = 0;
+            int count = 0;
             if (folder == null)
             {
                 return count;
             }
             foreach (Registration r in folder.mRegistrations)
             {
-                if (r is WebRegistration && countWeb != false)
+                if (r is WebRegistration && countWeb)
                 {
                     count++;
                 }
-                else if (r is DlgRegistration && countDlg == true)
+                else if (r is DlgRegistration && countDlg)
                 {
                     count++;
                 }
@@ -733,7 +729,7 @@ namespace PasswordBankAsm
                 regField.mFieldType = (FieldType)Enum.Parse(typeof(FieldType), fieldNode.Attributes["FieldType"].Value);
                 uint cFieldId = uint.Parse(fieldNode.Attributes["CustomFieldId"].Value);
                 // unknown custom field ids fall back to the default
-                regField.mCustomFieldId = (CustomFieldType) (cFieldId < 2 ? (int) cFieldId : 0);
+                regField.mCustomFieldId = (CustomFieldType) (cFieldId < 2 ? cFieldId : 0);
                 regField.mFillType = (FillType)Enum.Parse(typeof(FillType), fieldNode.Attributes["FillType"].Value);
                 registration.mFields.Add(regField);
             }
@@ -831,7 +827,6 @@ namespace PasswordBankAsm
         {
             try
             {
-                object stuff = treeView.SelectedItem;
                 e.CanExecute = IsDirty;
             }
             catch (System.Exception)
@@ -852,7 +847,6 @@ namespace PasswordBankAsm
         {
             try
             {
-                object stuff = treeView.SelectedItem;
                 e.CanExecute = IsDirty;
             }
             catch (System.Exception)
@@ -969,9 +963,7 @@ namespace PasswordBankAsm
 
         public Array GetLinks()
         {
-            string[] links = new string[10];
-
-            return links;
+            return new string[10];
         }
 
         public void Initialize(ControlCenter.DataSource ds)
@@ -1589,7 +1581,7 @@ namespace PasswordBankAsm
             {
                 // With root, F, r in that order, moving r up hits its parent F and then the root,
                 // so r cannot move up.
-                if ((nextIndex = nextIndex - 1) == 0)
+                if (--nextIndex == 0)
                 {
                     return false;
                 }
@@ -1640,7 +1632,7 @@ namespace PasswordBankAsm
                 // folder's children. Moving down puts it right after the subfolders, first among
                 // the registrations. For a folder with 2 subfolders and 3 registrations that is
                 // index 5 going up and index 2 going down.
-                targetIndex = up ? (int) target.MoreStuff.Count : (int) target._folder.mSubfolders.Count;
+                targetIndex = up ? target.MoreStuff.Count : target._folder.mSubfolders.Count;
             }
             else
             {
@@ -1649,7 +1641,7 @@ namespace PasswordBankAsm
                 // target's index, or one further when moving down, and FinalMoveStuff then
                 // corrects for the item's own removal. Coming from another parent, it is appended
                 // when moving up and placed before the target when moving down.
-                targetIndex = (newParent == stuff.Parent) ? newParent.MoreStuff.IndexOf(target) : (int)(up ? newParent.MoreStuff.Count : newParent.MoreStuff.IndexOf(target));
+                targetIndex = (newParent == stuff.Parent) ? newParent.MoreStuff.IndexOf(target) : (up ? newParent.MoreStuff.Count : newParent.MoreStuff.IndexOf(target));
                 target = newParent;
                 if (!up && newParent == stuff.Parent)
                 {
@@ -1679,8 +1671,7 @@ namespace PasswordBankAsm
             // move leaves the tree as it was.
             if (stuff.IsContainer)
             {
-                uint to = (uint)targetIndex;
-                _pbclr.MoveSubfolder(srcParent._folder.mGuid, GetSubfolderIndex(srcParent._folder, stuff._folder), to);
+                _pbclr.MoveSubfolder(srcParent._folder.mGuid, GetSubfolderIndex(srcParent._folder, stuff._folder), (uint)targetIndex);
             }
             else
             {
